@@ -1,8 +1,12 @@
 using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
+using Microsoft.CSharp;
 using Microsoft.Win32;
 using TorbeTra.HelpViewerEmbeddedClient;
 using Xunit;
@@ -65,6 +69,23 @@ public class HelpViewerEmbeddedClientTests : IDisposable
 		Assert.Equal ("Test Help", window.Text);
 		Assert.Same (icon, window.Icon);
 		Assert.Equal (mHelpFile, window.Controls[0].Text);
+		// Loads that the resolve handler can't serve go on to the program's own handler: an explicit
+		// one, and one by an assembly, from a file or from bytes, whose reference is missing.
+		var gone = Path.Combine (Directory.CreateDirectory (Path.Combine (mFolder, "Gone")).FullName, "Gone.dll");
+		var requesterFile = Path.Combine (mFolder, "Requester.dll");
+		var compiler = new CSharpCodeProvider ();
+		compiler.CompileAssemblyFromSource (new CompilerParameters { OutputAssembly = gone }, "public class Gone { }");
+		compiler.CompileAssemblyFromSource (new CompilerParameters (new[] { gone }, requesterFile), "public class Requester { public static object Make () { return new Gone (); } }");
+		var requesters = new[] { null, Assembly.LoadFrom (requesterFile), Assembly.Load (File.ReadAllBytes (requesterFile)) };
+		var asked = new List<Assembly> ();
+		ResolveEventHandler programHandler = (sender, e) => { asked.Add (e.RequestingAssembly); return null; };
+		AppDomain.CurrentDomain.AssemblyResolve += programHandler;
+		Assert.Throws<FileNotFoundException> (() => Assembly.Load ("Gone, Version=0.0.0.0"));
+		foreach (var requester in requesters.Skip (1)) {
+			Assert.Throws<TargetInvocationException> (() => requester.GetType ("Requester").GetMethod ("Make").Invoke (null, null));
+		}
+		AppDomain.CurrentDomain.AssemblyResolve -= programHandler;
+		Assert.Equal (requesters, asked.Distinct ());
 	}
 
 	[Fact]

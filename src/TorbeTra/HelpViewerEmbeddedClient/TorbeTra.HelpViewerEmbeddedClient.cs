@@ -80,10 +80,10 @@ namespace TorbeTra.HelpViewerEmbeddedClient
 			} catch (Exception) {
 				// registry does not contain helpviewer path, check for msi default install
 			} // never mind errors - they likely indicate the keys simply don't exist
-			// The 64-bit Program Files folder is tried first, then the 32-bit one; the first match
-			// wins.
+			// The 64-bit Program Files folder is tried first (ProgramW6432 names it also to a 32-bit
+			// process), then the 32-bit one; the first match wins.
 			if (mHelpViewerPath == null) {
-				string[] pathVariables = new string[] { "ProgramFiles", "ProgramFiles(x86)" };
+				string[] pathVariables = new string[] { "ProgramW6432", "ProgramFiles", "ProgramFiles(x86)" };
 				string pathPremise = "TorbeTra Software\\TorbeTra Help Viewer V6.3\\HelpViewer.app\\HelpViewer.exe";
 				bool found = false;
 				foreach (var pathVariable in pathVariables) {
@@ -110,7 +110,8 @@ namespace TorbeTra.HelpViewerEmbeddedClient
 			string appName = "HelpViewerEmbeddedApplication";
 			string handleName = "B3.HelpViewerKit";
 			// The handler is attached before loading so dependencies of the viewer DLL resolve
-			// from its own folder; every call to Load adds another subscription.
+			// from its own folder; a repeated Load replaces this client's subscription.
+			AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler (this.CurrentDomain_AssemblyResolve);
 			AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler (this.CurrentDomain_AssemblyResolve);
 			var appType = Assembly.LoadFile (dllToLoad).GetType (handleName + "." + appName);
 			var Constructor = appType.GetConstructor (new Type[] { });
@@ -129,22 +130,26 @@ namespace TorbeTra.HelpViewerEmbeddedClient
 		/// </summary>
 		/// <param name="sender">Passed by the calling context, the source of the notification</param>
 		/// <param name="args">Passed by the calling context, the context and params of the reference request</param>
-		/// <returns>The Assembly for the embedded DLL</returns>
+		/// <returns>The Assembly for the embedded DLL, or null when it is not there</returns>
 		private System.Reflection.Assembly CurrentDomain_AssemblyResolve (object sender, ResolveEventArgs args)
 		{
-			var loadIn = Path.GetDirectoryName (args.RequestingAssembly.Location);
-			// Takes the simple name before the first comma; a name without a comma makes Substring
-			// throw.
-			var reqAssyName = args.Name.Substring (0, args.Name.IndexOf (','));
+			// A requesting assembly that is not given, or not loaded from a file, has no folder.
+			var loadIn = string.IsNullOrEmpty (args.RequestingAssembly?.Location) ? null : Path.GetDirectoryName (args.RequestingAssembly.Location);
+			// Takes the simple name before the first comma, or the whole name.
+			var reqAssyName = args.Name.Split (',')[0];
 			bool useLoadFrom = true;
-			// This library itself is loaded from the current directory instead of the requesting
+			// This library itself is loaded from the app's root instead of the requesting
 			// assembly's folder.
 			if (reqAssyName == "TorbeTra.HelpViewerEmbeddedClient") {
 				// Load the dll from the app's root
-				loadIn = Environment.CurrentDirectory;
+				loadIn = AppDomain.CurrentDomain.BaseDirectory;
 				useLoadFrom = false;
 			}
-			var toLoad = Path.Combine (loadIn, reqAssyName + ".dll");
+			var toLoad = loadIn == null ? null : Path.Combine (loadIn, reqAssyName + ".dll");
+			// What is not there is left to the runtime and to the program's other handlers.
+			if (!File.Exists (toLoad)) {
+				return null;
+			}
 			if (useLoadFrom) {
 				return Assembly.LoadFrom (toLoad);
 			} else {
