@@ -108,12 +108,12 @@ namespace TorbeTra.HelpViewerEmbeddedClient
 			}
 			// Create an instance of the embedded application
 			string appName = "HelpViewerEmbeddedApplication";
-			string handleName = "B3.HelpViewerKit";
+			string appNamespace = "B3.HelpViewerKit";
 			// The handler is attached before loading so dependencies of the viewer DLL resolve
 			// from its own folder; a repeated Load replaces this client's subscription.
 			AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler (this.CurrentDomain_AssemblyResolve);
 			AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler (this.CurrentDomain_AssemblyResolve);
-			var appType = Assembly.LoadFile (dllToLoad).GetType (handleName + "." + appName);
+			var appType = Assembly.LoadFile (dllToLoad).GetType (appNamespace + "." + appName);
 			var Constructor = appType.GetConstructor (new Type[] { });
 			var helpsys = (IEmbeddedHelpSystem)Constructor.Invoke (new object[] { });
 			// Startup must run before Load on the new instance.
