@@ -114,8 +114,8 @@ namespace TorbeTra.HelpViewerEmbeddedClient
 			AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler (this.CurrentDomain_AssemblyResolve);
 			AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler (this.CurrentDomain_AssemblyResolve);
 			var appType = Assembly.LoadFile (dllToLoad).GetType (appNamespace + "." + appName);
-			var Constructor = appType.GetConstructor (new Type[] { });
-			var helpsys = (IEmbeddedHelpSystem)Constructor.Invoke (new object[] { });
+			var constructor = appType.GetConstructor (new Type[] { });
+			var helpsys = (IEmbeddedHelpSystem)constructor.Invoke (new object[] { });
 			// Startup must run before Load on the new instance.
 			helpsys.Startup ();
 			// Pass the FilePath to the help system to manage
